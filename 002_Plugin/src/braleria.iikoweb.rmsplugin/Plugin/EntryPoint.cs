@@ -10,6 +10,7 @@ using Resto.Front.Api.Data.Organization;
 using Sentry.Serilog;
 using Serilog;
 using Serilog.Sinks.Http;
+using PluginContext = Resto.Front.Api.PluginContext;
 
 namespace Plugin
 {

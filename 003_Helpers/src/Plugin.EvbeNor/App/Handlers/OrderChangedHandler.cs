@@ -253,7 +253,7 @@ namespace Plugin.EvbeNor.App.Handlers
             };
         }
 
-        private void OnDeliveryOrderChanged(IDeliveryOrder order)
+        internal void OnDeliveryOrderChanged(IDeliveryOrder order)
         {
             try
             {
@@ -274,7 +274,7 @@ namespace Plugin.EvbeNor.App.Handlers
             }
         }
 
-        private void OnOrderChanged(IOrder order)
+        internal void OnOrderChanged(IOrder order)
         {
             try
             {

@@ -1,0 +1,25 @@
+using RestSharp;
+using RestSharp.Authenticators;
+using Serilog;
+
+namespace Clients.IikoCard.Pos
+{
+    /// <summary> Общая часть клиентов POS-сервера iikoCard: адрес и учётные данные берутся из настроек в момент вызова.</summary>
+    public abstract class PosClient
+    {
+        protected IRestResponse<T> Get<T>(IRestRequest request) where T : new()
+        {
+            var config = Plugin.EvbeNor.PluginContext.PosConfig;
+            var client = new RestClient($"http://{config.Address}:{config.Port}")
+            {
+                Authenticator = new HttpBasicAuthenticator(config.Credentials?.Login, config.Credentials?.Password),
+                Timeout = 10000
+            };
+            var response = client.Execute<T>(request);
+            if (!response.IsSuccessful)
+                Log.Warning("Запрос {Resource} к POS-серверу iikoCard не выполнен: {StatusCode} {ErrorMessage}",
+                    request.Resource, (int)response.StatusCode, response.ErrorMessage);
+            return response;
+        }
+    }
+}

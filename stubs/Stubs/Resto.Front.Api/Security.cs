@@ -1,0 +1,8 @@
+// Stand-in for iikoFront's API (Resto.Front.Api): not served by any registry; written from the plugin's calls.
+using System;
+
+namespace Resto.Front.Api.Data.Security
+{
+    public interface ICredentials { }
+    public interface IUser { Guid Id { get; } string Name { get; } }
+}
