@@ -311,6 +311,7 @@ namespace Plugin.EvbeNor.App.Extensions
         /// </summary>
         public static IOrder UpdatePaymentLimits(this IOrder order, IOperationService operationService = null)
         {
+            operationService ??= PluginContext.Operations;
             var timeoutPolicy = Policy.Timeout(3);
             /// Повтор до трех секунд
             var checkPolicy = Policy.Handle<WalletIdNotFoundException>().OrInner<PaymentLimitNotFoundException>()

@@ -13,13 +13,13 @@ using Serilog;
 
 namespace Plugin.EvbeNor.App.Handlers
 {
-    /// <summary> Запросы сервиса лояльности через его веб-сокет (маршруты веб-сервера).</summary>
+    /// <summary> Запросы сервиса лояльности через веб-сокет.</summary>
     public class WebSocketHandlerOld
     {
         private ClientWebSocket _socket;
         private CancellationTokenSource _cts;
 
-        /// <summary> Подключается в фоне и возвращает себя.</summary>
+        /// <summary> Подключается в фоне.</summary>
         public WebSocketHandlerOld Start()
         {
             var config = PluginContext.EvbeNorConfig;
@@ -72,7 +72,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 }
                 Log.Information("Веб-сокет {Server} закрыт", uri.Authority);
             }
-            catch (Exception) when (token.IsCancellationRequested)
+            catch when (token.IsCancellationRequested)
             {
                 // Остановлен
             }

@@ -8,7 +8,7 @@ using Plugin.EvbeNor.App.WebServer.Base;
 
 namespace Plugin.EvbeNor.App.WebServer
 {
-    /// <summary> Веб-сервер плагина: отвечает тем, что обработчики Route положили в RequestParams.</summary>
+    /// <summary> Веб-сервер: отвечает тем, что положили в RequestParams обработчики Route.</summary>
     public class HttpServer
     {
         private readonly HttpListener _listener = new HttpListener();
@@ -21,7 +21,7 @@ namespace Plugin.EvbeNor.App.WebServer
 
         public HttpServer(int port)
         {
-            // "+" - все адреса машины
+            // "+" - все адреса
             _listener.Prefixes.Add($"http://+:{port}/");
         }
 

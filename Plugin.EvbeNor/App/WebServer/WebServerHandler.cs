@@ -54,10 +54,10 @@ namespace Plugin.EvbeNor.App.WebServer
                         request.Answer(200, new { limit });
                         break;
                     case "with_bonuses":
-                        request.Answer(200, new { order_id = PluginContext.Operations.GetOrderById(OrderId()).AsWithBonuses().Id });
-                        break;
                     case "without_bonuses":
-                        request.Answer(200, new { order_id = PluginContext.Operations.GetOrderById(OrderId()).AsWithoutBonuses().Id });
+                        var order = PluginContext.Operations.GetOrderById(OrderId());
+                        order = request.Route == "with_bonuses" ? order.AsWithBonuses() : order.AsWithoutBonuses();
+                        request.Answer(200, new { order_id = order.Id });
                         break;
                     default:
                         request.Answer(404, new { error = $"Маршрут {request.Route} не найден" });
@@ -68,7 +68,8 @@ namespace Plugin.EvbeNor.App.WebServer
             {
                 var status = e is EntityNotFoundException ? 404 : e is ArgumentException || e is FormatException || e is InvalidOperationException ? 400 : 500;
                 request.Answer(status, new { error = e.Message });
-                Log.Warning(e, "Запрос {Route} не выполнен: {ErrorMessage}", request.Route, e.Message);
+                if (status == 500)
+                    Log.Error(e, "Не удалось обработать запрос {Route}: {ErrorMessage}", request.Route, e.Message);
             }
 
             Log.Information("Запрос {Route} {Params}: {StatusCode} {Body}", request.Route, request.Params?.ToString(Newtonsoft.Json.Formatting.None), request.StatusCode, request.Body);

@@ -8,21 +8,22 @@ namespace Clients.EvbeNor.Clients
 {
     public class AuthClient : BaseClient, IAuthClient
     {
-        /// <summary> Сообщает сервису адреса веб-сервера плагина, получает настройки ресторана; null, если сервис отказал.</summary>
+        /// <summary> Сообщает адреса веб-сервера плагина, получает настройки ресторана; null при отказе.</summary>
         public ConnectResponse Connect(string[] ips, int port, Version version, bool isMainTerminal)
         {
             var response = Send(Method.POST, "api/connect", new { ips, port, version = version?.ToString(), is_main_terminal = isMainTerminal });
             try
             {
-                if (response?.IsSuccessful != true)
-                    throw new InvalidOperationException($"ответ {(int?)response?.StatusCode} {response?.ErrorMessage}");
-                return JsonConvert.DeserializeObject<ConnectResponse>(response.Content);
+                if (response?.IsSuccessful == true)
+                    return JsonConvert.DeserializeObject<ConnectResponse>(response.Content);
             }
-            catch (Exception e)
+            catch (JsonException e)
             {
-                Log.Error(e, "Не удалось подключиться к сервису лояльности: {ErrorMessage}", e.Message);
-                return null;
+                Log.Error(e, "Не удалось прочитать ответ сервиса лояльности на подключение: {ErrorMessage}", e.Message);
             }
+
+            Log.Error("Плагин не подключён к сервису лояльности");
+            return null;
         }
 
         public IRestResponse Disconnect(string reason) => Send(Method.POST, "api/disconnect", new { reason });

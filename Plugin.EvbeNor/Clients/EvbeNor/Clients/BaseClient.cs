@@ -5,7 +5,7 @@ using Serilog;
 
 namespace Clients.EvbeNor.Clients
 {
-    /// <summary> Общее для клиентов сервиса лояльности: адрес и токен читаются из настроек при каждом вызове.</summary>
+    /// <summary> Запросы к сервису лояльности; адрес и токен читаются из настроек при каждом вызове.</summary>
     public abstract class BaseClient
     {
         /// <summary> Ответ сервиса (StatusCode 0, если он недоступен) или null при исключении.</summary>
@@ -25,7 +25,7 @@ namespace Clients.EvbeNor.Clients
             }
             catch (Exception e)
             {
-                Log.Error(e, "Запрос {Resource} к сервису лояльности завершился ошибкой: {ErrorMessage}", resource, e.Message);
+                Log.Error(e, "Ошибка запроса {Resource} к сервису лояльности: {ErrorMessage}", resource, e.Message);
                 return null;
             }
         }

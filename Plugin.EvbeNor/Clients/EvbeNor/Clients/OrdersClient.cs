@@ -19,7 +19,7 @@ namespace Clients.EvbeNor.Clients
 
         public IRestResponse DeleteOrder(Guid orderId) => Send(Method.DELETE, $"api/orders/{orderId}");
 
-        /// <summary> Отправляет пачку заказов; заказы конвертируются при сериализации, внутри обработки ошибок.</summary>
+        // Заказы конвертируются при сериализации, внутри обработки ошибок
         public IRestResponse SetOrderGroups(IEnumerable<IOrder> orders, IOperationService operationService, bool isDeleted, bool isActual) =>
             Send(Method.POST, "api/orders/groups", new
             {

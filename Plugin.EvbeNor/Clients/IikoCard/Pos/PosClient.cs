@@ -4,7 +4,7 @@ using Serilog;
 
 namespace Clients.IikoCard.Pos
 {
-    /// <summary> Общая часть клиентов POS-сервера iikoCard: адрес и учётные данные берутся из настроек в момент вызова.</summary>
+    /// <summary> Запросы к POS-серверу iikoCard; адрес и учётка читаются из настроек при каждом вызове.</summary>
     public abstract class PosClient
     {
         protected IRestResponse<T> Get<T>(IRestRequest request) where T : new()
