@@ -12,14 +12,18 @@ using System.Text.Json.Nodes;
 
 const string Host = "api.dev.loyalty.example";
 var home = Home();
-var path = Path.GetFullPath(args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("STANDIN_STATE") ?? Path.Combine(home, "data", "state.json"));
-var data = Directory.CreateDirectory(Path.GetDirectoryName(path)).FullName;
+var data = Directory.CreateDirectory(Path.Combine(home, "data")).FullName;
+var path = Path.GetFullPath(args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("STANDIN_STATE") ?? Path.Combine(data, "state.json"));
+Directory.CreateDirectory(Path.GetDirectoryName(path));
 if (!File.Exists(path)) File.Copy(Path.Combine(home, "seed.json"), path);
 var S = JsonNode.Parse(File.ReadAllText(path), null, new() { CommentHandling = JsonCommentHandling.Skip }).AsObject();
 var jo = new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+var token = (string)S["token"];
+var login = R("restaurant")["credentials"];
+var basic = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{login["login"]}:{login["password"]}"));
 var posPort = (int)R("restaurant")["pos_port"];
 
-// Самоподписанный сертификат (он же CA), создаётся один раз и лежит рядом с данными
+// Самоподписанный сертификат (он же CA): создаётся один раз, лежит в data/
 var pfx = Path.Combine(data, "standin.pfx");
 if (!File.Exists(pfx))
 {
@@ -48,7 +52,7 @@ app.UseWebSockets();
 // API сервиса лояльности: https://api.dev.loyalty.example, токен в заголовке Bearer
 var api = app.MapGroup("/api").AddEndpointFilter(async (c, next) =>
     c.HttpContext.Connection.LocalPort != 443 ? Results.NotFound()
-    : c.HttpContext.Request.Headers.Authorization != "Bearer " + (string)S["token"] ? Results.StatusCode(401)
+    : c.HttpContext.Request.Headers.Authorization != "Bearer " + token ? Results.StatusCode(401)
     : await next(c));
 api.MapPost("/connect", (JsonObject b) => Change(() =>
 {
@@ -84,7 +88,7 @@ var waits = new ConcurrentDictionary<string, TaskCompletionSource<JsonNode>>();
 var sending = new SemaphoreSlim(1);
 app.Map("/ws/plugin", async (HttpContext c) =>
 {
-    if (c.Connection.LocalPort != 443 || c.Request.Query["token"] != (string)S["token"]) { c.Response.StatusCode = 401; return; }
+    if (c.Connection.LocalPort != 443 || c.Request.Query["token"] != token) { c.Response.StatusCode = 401; return; }
     if (!c.WebSockets.IsWebSocketRequest) { c.Response.StatusCode = 400; return; }
     var s = socket = await c.WebSockets.AcceptWebSocketAsync();
     var buffer = new byte[1 << 16];
@@ -129,12 +133,8 @@ api.MapPost("/ws/send", async (JsonObject b) =>
 
 // API POS-сервера iikoCard: http://127.0.0.1:<pos_port>, Basic-учётка из ответа на подключение
 var pos = app.MapGroup("/pos").AddEndpointFilter(async (c, next) =>
-{
-    var login = R("restaurant")["credentials"];
-    var basic = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{login["login"]}:{login["password"]}"));
-    return c.HttpContext.Connection.LocalPort != posPort ? Results.NotFound()
-        : c.HttpContext.Request.Headers.Authorization != basic ? Results.StatusCode(401) : await next(c);
-});
+    c.HttpContext.Connection.LocalPort != posPort ? Results.NotFound()
+    : c.HttpContext.Request.Headers.Authorization != basic ? Results.StatusCode(401) : await next(c));
 pos.MapGet("/orders/{id:guid}/payments", (Guid id) =>
 {
     lock (S)

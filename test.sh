@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Builds everything and runs the tests against the stand-in server (run as root on a fresh machine: it installs what it needs).
+set -eu
+cd "$(dirname "$0")"
+if ! command -v mono >/dev/null || ! dpkg -s ca-certificates-mono >/dev/null 2>&1; then
+  apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete ca-certificates-mono
+fi
+grep -q ' api.dev.loyalty.example' /etc/hosts || echo '127.0.0.1 api.dev.loyalty.example' >> /etc/hosts
+dotnet build EvbeNor.slnx
+dotnet stubs/StandInServer/bin/Debug/net10.0/StandInServer.dll >/tmp/evbenor-standin.log 2>&1 &
+server=$!
+trap 'kill $server 2>/dev/null || true' EXIT
+for i in $(seq 60); do curl -sk -o /dev/null https://api.dev.loyalty.example/ && break; sleep 1; done
+cp stubs/StandInServer/data/standin.crt /usr/local/share/ca-certificates/evbenor-standin.crt
+update-ca-certificates >/dev/null 2>&1
+dotnet test tests/Plugin.EvbeNor.Tests --no-build
