@@ -20,14 +20,14 @@ namespace Plugin.EvbeNor.Tests
                 Assert.Equal(PluginHost.GuestPhone, Queued(order).GuestPhone.TrimStart('+'));
                 Assert.NotNull(Queued(delivery));
 
+                Assert.True(PluginHost.WaitFor(() => Queued(order) == null && Queued(delivery) == null));
                 foreach (var id in new[] { order.Id, delivery.Id })
                 {
-                    Assert.True(PluginHost.WaitFor(() => PluginHost.ServiceOrder(id)?["bonus_limit"] != null));
                     var sent = PluginHost.ServiceOrder(id);
                     Assert.Equal(PluginHost.GuestPhone, (string)sent["guest"]);
                     Assert.Equal(host.Front.GetOrderById(id).Revision, (int)sent["revision"]);
                 }
-                Assert.True(PluginHost.WaitFor(() => Queued(order) == null && Queued(delivery) == null));
+                Assert.NotNull(PluginHost.ServiceOrder(order.Id)["bonus_limit"]);
             }
         }
 

@@ -72,7 +72,7 @@ namespace Plugin.EvbeNor.Tests
             using (var host = new PluginHost())
             {
                 host.Front.OpenCafeSession();
-                var table = host.Front.Lines.Single(line => line.Contains("Бонусный тип"));
+                var table = host.Front.Lines.Single(line => line.Contains("Имя теста"));
                 Assert.Matches(@"Пользователь для плагина\s*\|\s*True", table);
                 Assert.Matches(@"Бонусный тип\s*\|\s*True", table);
                 Assert.Matches(@"Доступ к POS-серверу\s*\|\s*True", table);
