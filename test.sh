@@ -12,5 +12,5 @@ server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 for i in $(seq 60); do curl -sk -o /dev/null https://api.dev.loyalty.example/ && break; sleep 1; done
 cp stubs/StandInServer/data/standin.crt /usr/local/share/ca-certificates/evbenor-standin.crt
-update-ca-certificates >/dev/null 2>&1
+update-ca-certificates --fresh >/dev/null 2>&1
 dotnet test tests/Plugin.EvbeNor.Tests --no-build
