@@ -11,6 +11,10 @@ dotnet stubs/StandInServer/bin/Debug/net10.0/StandInServer.dll >/tmp/evbenor-sta
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 for i in $(seq 60); do curl -sk -o /dev/null https://api.dev.loyalty.example/ && break; sleep 1; done
-cp stubs/StandInServer/data/standin.crt /usr/local/share/ca-certificates/evbenor-standin.crt
-update-ca-certificates --fresh >/dev/null 2>&1
+# Mono's store names a certificate by its subject: drop an older stand-in certificate in a run of its own first.
+trusted=/usr/local/share/ca-certificates/evbenor-standin.crt
+if ! cmp -s stubs/StandInServer/data/standin.crt $trusted; then
+  rm -f $trusted && update-ca-certificates --fresh >/dev/null 2>&1
+  cp stubs/StandInServer/data/standin.crt $trusted && update-ca-certificates >/dev/null 2>&1
+fi
 dotnet test tests/Plugin.EvbeNor.Tests --no-build
