@@ -150,8 +150,9 @@ pos.MapGet("/guests/wallets", (string phone) =>
     {
         var guest = A("guests").FirstOrDefault(g => Digits((string)g["phone"]) == Digits(phone));
         if (guest is null) return Results.Json(new { error = "guest not found" }, statusCode: 404);
-        var wallet = new JsonObject { ["name"] = R("program")["name"].DeepClone(), ["balance"] = guest["balance"].DeepClone() };
-        return Results.Json(new JsonObject { ["wallets"] = new JsonArray(wallet) }, jo);
+        // кошельки гостя, если они заданы, иначе кошелёк программы с его балансом
+        var wallet = new JsonObject { ["name"] = R("program")["name"].DeepClone(), ["balance"] = guest["balance"]?.DeepClone() };
+        return Results.Json(new JsonObject { ["wallets"] = guest["wallets"]?.DeepClone() ?? new JsonArray(wallet) }, jo);
     }
 });
 

@@ -10,10 +10,11 @@ namespace Plugin.EvbeNor.Tests
 {
     public class BonusTests
     {
-        static (int status, JObject body) Post(string route, object body)
+        static (int status, JObject body) Post(string route, object body, string key = PluginHost.Key)
         {
             using (var http = new HttpClient())
             {
+                http.DefaultRequestHeaders.Add("Authorization", "Bearer " + key);
                 var response = http.PostAsync($"http://localhost:{PluginHost.Port}/{route}",
                     new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result;
                 return ((int)response.StatusCode, JObject.Parse(response.Content.ReadAsStringAsync().Result));
@@ -30,6 +31,13 @@ namespace Plugin.EvbeNor.Tests
 
                 Assert.Equal(300m, order.Payments.Single(payment => payment.Type.Id == host.Bonus.Id).Sum);
                 Assert.Equal(300m, order.GetPointsReserve());
+
+                var session = host.Front.CreateEditSession();
+                session.AddPaymentItem(50m, null, host.Cash, order);
+                host.Front.SubmitChanges(null, session);
+                order = host.Front.NavigateToPaymentScreen(order.Id);
+                Assert.Equal(50m, order.Payments.Single(payment => payment.Type.Id == host.Cash.Id).Sum);
+                Assert.Equal(300m, order.Payments.Single(payment => payment.Type.Id == host.Bonus.Id).Sum);
             }
         }
 
@@ -59,6 +67,8 @@ namespace Plugin.EvbeNor.Tests
             using (var host = new PluginHost())
             {
                 var order = host.Front.CreateOrder(PluginHost.Soup);
+                Assert.Equal(401, Post("checkin", new { order_id = order.Id, phone = PluginHost.GuestPhone }, "other-key").status);
+                Assert.Empty(order.GetCurrentVersion().CustomerIds);
 
                 var (status, body) = Post("checkin", new { order_id = order.Id, phone = PluginHost.GuestPhone });
                 Assert.Equal(200, status);

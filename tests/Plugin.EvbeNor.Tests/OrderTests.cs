@@ -105,6 +105,12 @@ namespace Plugin.EvbeNor.Tests
                 Assert.Equal((decimal)program["payment_limit"]["max_sum"], order.GetMainPaymentLimit().MaxSum);
                 Assert.Equal(500m, order.GetGuestBalance());
 
+                // у гостя нет кошелька программы: лимит остаётся, баланс нулевой
+                var other = host.Front.CreateOrder(host.Front.AddClient("Гость другой программы", "+79005550000"), 1, PluginHost.Soup);
+                host.Front.BillOrder(other.Id);
+                Assert.Equal((decimal)program["payment_limit"]["max_sum"], other.GetCurrentVersion().GetMainPaymentLimit().MaxSum);
+                Assert.Equal(0m, other.GetCurrentVersion().GetGuestBalance());
+
                 PluginContext.PosConfig.WalletId = Guid.NewGuid();
                 Assert.Equal(0m, order.UpdatePaymentLimits().GetMainPaymentLimit().MaxSum);
             }

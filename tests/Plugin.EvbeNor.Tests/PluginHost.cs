@@ -23,6 +23,7 @@ namespace Plugin.EvbeNor.Tests
     public sealed class PluginHost : IDisposable
     {
         public const string Token = "standin-token";
+        public const string Key = "standin-key";
         public const int Port = 9102;
         public const string GuestPhone = "79001234567";
         public static readonly (string, decimal, decimal) Soup = ("Суп", 400m, 1m);

@@ -36,7 +36,7 @@ namespace Plugin.EvbeNor.App.Handlers
                             {
                                 var editSession = PluginContext.Operations.CreateEditSession();
 
-                                arg.order.Payments.ToList().ForEach(item => editSession.DeletePaymentItem(item, arg.order));
+                                arg.order.Payments.Where(item => item.Type.Id == serverPaymentType.Id).ToList().ForEach(item => editSession.DeletePaymentItem(item, arg.order));
 
                                 PluginContext.Operations.SubmitChanges(PluginContext.Credentials, editSession);
                             }
@@ -71,7 +71,7 @@ namespace Plugin.EvbeNor.App.Handlers
                             SearchScope = Resto.Front.Api.Data.Payments.IikoCard51SearchScope.Guests
                         };
 
-                        if (!arg.order.Payments.Any(item => item.Type.Id == serverPaymentType.Id))
+                        if (!arg.order.GetCurrentVersion().Payments.Any(item => item.Type.Id == serverPaymentType.Id))
                         {
                             var order = arg.order.GetCurrentVersion();
 

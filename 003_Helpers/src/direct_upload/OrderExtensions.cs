@@ -339,7 +339,7 @@ namespace Plugin.EvbeNor.App.Extensions
                     {
                         var guestClient = PluginContext.GuestClient;
                         var walletResponse = guestClient.GetWallets(phone, SearchScopeMode.Local);
-                        var balance = walletResponse.Data.Wallets?.FirstOrDefault(item => item.Name.Equals(programName, StringComparison.OrdinalIgnoreCase)).Balance ?? 0.0M;
+                        var balance = walletResponse.Data.Wallets?.FirstOrDefault(item => item.Name.Equals(programName, StringComparison.OrdinalIgnoreCase))?.Balance ?? 0.0M;
                         order.TrySetExternalData(ClientBalanceKey, balance, operationService);
                     }
                     // Записываем обновленный лимит в доп. данные

@@ -8,21 +8,23 @@ using Plugin.EvbeNor.App.WebServer.Base;
 
 namespace Plugin.EvbeNor.App.WebServer
 {
-    /// <summary> Веб-сервер: отвечает тем, что положили в RequestParams обработчики Route.</summary>
+    /// <summary> Веб-сервер: отвечает тем, что положили в RequestParams обработчики Route; принимает только запросы с ключом сервиса лояльности.</summary>
     public class HttpServer
     {
         private readonly HttpListener _listener = new HttpListener();
         // Mono оставляет IsListening = true после Close
         private volatile bool _stopped;
+        private readonly string _key;
 
         public event EventHandler<InfoEventArgs> Info;
         public event EventHandler<ErrorEventArgs> Error;
         public event EventHandler<RouteEventArgs> Route;
 
-        public HttpServer(int port)
+        public HttpServer(int port, string key)
         {
             // "+" - все адреса
             _listener.Prefixes.Add($"http://+:{port}/");
+            _key = key;
         }
 
         public void Start()
@@ -61,6 +63,8 @@ namespace Plugin.EvbeNor.App.WebServer
             var request = new RequestParams { Route = context.Request.Url.AbsolutePath.Trim('/') };
             try
             {
+                if (string.IsNullOrEmpty(_key) || context.Request.Headers["Authorization"] != "Bearer " + _key)
+                    throw new UnauthorizedAccessException("Запрос без ключа сервиса лояльности");
                 string body;
                 using (var reader = new System.IO.StreamReader(context.Request.InputStream, Encoding.UTF8))
                     body = reader.ReadToEnd();
@@ -69,7 +73,7 @@ namespace Plugin.EvbeNor.App.WebServer
             }
             catch (Exception e)
             {
-                request.Answer(e is JsonException ? 400 : 500, new { error = e.Message });
+                request.Answer(e is JsonException ? 400 : e is UnauthorizedAccessException ? 401 : 500, new { error = e.Message });
             }
 
             try

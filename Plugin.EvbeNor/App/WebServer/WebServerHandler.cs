@@ -18,7 +18,7 @@ namespace Plugin.EvbeNor.App.WebServer
             lock (_lock)
             {
                 Stop();
-                var server = new HttpServer(PluginContext.WebServerConfig.Port);
+                var server = new HttpServer(PluginContext.WebServerConfig.Port, PluginContext.PluginConfig.Key);
                 server.Info += (s, e) => Log.Information("{Message}", e.Message);
                 server.Error += (s, e) => Log.Error(e.Exception, "Ошибка веб-сервера: {ErrorMessage}", e.Message);
                 server.Route += (s, e) => Handle(e.RequestParams);
