@@ -16,6 +16,7 @@ using Plugin.EvbeNor.App.Interfaces;
 using Plugin.EvbeNor.App.Models;
 using Plugin.EvbeNor.App.Processors;
 using Plugin.EvbeNor.App.Workers;
+using Plugin.Extension;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Security;
 using Serilog;
@@ -67,7 +68,7 @@ namespace Plugin.EvbeNor
 
         public static void Run(Stack<IDisposable> subscriptions)
         {
-            UpdatePluginConfigs("dev", "2.5.32");
+            UpdatePluginConfigs(Consts.ReleaseType, Consts.ReleaseVersion);
 
             if (PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal)
             {

@@ -41,15 +41,15 @@ namespace Plugin
 
         private static void InitializeLogger()
         {
-            var config = EvbeNorConfigHelper.Load("dev");
+            var config = EvbeNorConfigHelper.Load(Consts.ReleaseType);
             var hostTerminalId = PluginContext.Operations.GetHostTerminal()?.Id.ToString();
             Log.Logger = new LoggerConfiguration()
                 .Enrich.WithProperty("Token", config.Token)
                 .Enrich.WithProperty("TerminalId", hostTerminalId)
-                .Enrich.WithProperty("ProjectName", "iiko-bit")
-                .Enrich.WithProperty("SourceName", "plugin")
-                .Enrich.WithProperty("ReleaseVersion", "2.5.32")
-                .Enrich.WithProperty("ReleaseType", "dev")
+                .Enrich.WithProperty("ProjectName", Consts.ProjectName)
+                .Enrich.WithProperty("SourceName", Consts.SourceName)
+                .Enrich.WithProperty("ReleaseVersion", Consts.ReleaseVersion)
+                .Enrich.WithProperty("ReleaseType", Consts.ReleaseType)
                 .WriteTo.Http(
                     requestUri: "https://log-collector.example", 
                     queueLimitBytes: null)
@@ -59,15 +59,15 @@ namespace Plugin
                     item.SendDefaultPii = true;
                     item.StackTraceMode = Sentry.StackTraceMode.Enhanced;
                     item.MaxBreadcrumbs = 100;
-                    item.Environment = "dev";
-                    item.Release = "2.5.32";
+                    item.Environment = Consts.ReleaseType;
+                    item.Release = Consts.ReleaseVersion;
                     item.MinimumBreadcrumbLevel = Serilog.Events.LogEventLevel.Information;
                     item.MinimumEventLevel = Serilog.Events.LogEventLevel.Warning;
                     item.DefaultTags.Add("Token", config.Token);
-                    item.DefaultTags.Add("ProjectName", "iiko-bit");
-                    item.DefaultTags.Add("SourceName", "plugin");
-                    item.DefaultTags.Add("ReleaseVersion", "2.5.32");
-                    item.DefaultTags.Add("ReleaseType", "dev");
+                    item.DefaultTags.Add("ProjectName", Consts.ProjectName);
+                    item.DefaultTags.Add("SourceName", Consts.SourceName);
+                    item.DefaultTags.Add("ReleaseVersion", Consts.ReleaseVersion);
+                    item.DefaultTags.Add("ReleaseType", Consts.ReleaseType);
                     AddIikoTags(item);
                 })
                 .WriteTo.IikoSink()
