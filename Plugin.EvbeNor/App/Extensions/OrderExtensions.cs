@@ -408,15 +408,15 @@ namespace Plugin.EvbeNor.App.Extensions
         /// <summary>
         /// Выполнение чекина заказа
         /// </summary>
-        public static void DoCheckn(this IOrder order, string guestPhone, out decimal outLimit)
+        public static void DoCheckin(this IOrder order, string guestPhone, out decimal outLimit)
         {
-            order.Id.DoCheckn(guestPhone, out outLimit);
+            order.Id.DoCheckin(guestPhone, out outLimit);
         }
 
         /// <summary>
         /// Выполнение чекина заказа
         /// </summary>
-        public static void DoCheckn(this Guid orderIikoId, string guestPhone, out decimal outLimit)
+        public static void DoCheckin(this Guid orderIikoId, string guestPhone, out decimal outLimit)
         {
             outLimit = default;
             /// Проверка чекина в сплит заказ
@@ -428,7 +428,7 @@ namespace Plugin.EvbeNor.App.Extensions
                 {
                     foreach (var split in splitOrders)
                     {
-                        DoCheckn(split, guestPhone, out var splitLimit);
+                        DoCheckin(split, guestPhone, out var splitLimit);
                         outLimit += splitLimit;
                     }
                     Log.Warning("Произведен чекин через приложение гостя (или чат бот) " +

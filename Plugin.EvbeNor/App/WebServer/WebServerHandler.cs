@@ -50,7 +50,7 @@ namespace Plugin.EvbeNor.App.WebServer
                 switch (request.Route)
                 {
                     case "checkin":
-                        OrderId().DoCheckn(Param("phone"), out var limit);
+                        OrderId().DoCheckin(Param("phone"), out var limit);
                         request.Answer(200, new { limit });
                         break;
                     case "with_bonuses":
