@@ -231,10 +231,9 @@ namespace Plugin.EvbeNor.App.Workers
 
                     if (order != null && order.CustomerIds.Any())
                     {
-                        decimal maxBonus = default(decimal);
+                        decimal maxBonus;
 
-                        var PointsReserve = Plugin.EvbeNor.App.Extensions.OrderExtensions.GetPointsReserve(order);
-                        var reserve = PointsReserve ?? 0.0m;
+                        var reserve = order.GetPointsReserve() ?? 0.0m;
 
                         if (reserve > 0.0m)
                         {
@@ -242,8 +241,7 @@ namespace Plugin.EvbeNor.App.Workers
                         }
                         else
                         {
-                            var MainPaymentLimit = Plugin.EvbeNor.App.Extensions.OrderExtensions.GetMainPaymentLimit(order);
-                            maxBonus = MainPaymentLimit?.MaxSum ?? 0.0m;
+                            maxBonus = order.GetMainPaymentLimit()?.MaxSum ?? 0.0m;
                         }
 
                         PluginContext.OrdersClient.SetBonusLimit(orderId, maxBonus);
