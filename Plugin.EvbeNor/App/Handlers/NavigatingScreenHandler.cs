@@ -65,7 +65,7 @@ namespace Plugin.EvbeNor.App.Handlers
                             return;
                         }
 
-                        var tr = new Resto.Front.Api.Data.Payments.IikoCard51PaymentItemAdditionalData
+                        var additionalData = new Resto.Front.Api.Data.Payments.IikoCard51PaymentItemAdditionalData
                         {
                             Credential = arg.order.GetCustomer().Phones.FirstOrDefault(item => item.IsMain).Value,
                             SearchScope = Resto.Front.Api.Data.Payments.IikoCard51SearchScope.Guests
@@ -79,13 +79,13 @@ namespace Plugin.EvbeNor.App.Handlers
                             {
                                 var session = arg.service.CreateEditSession();
 
-                                session.AddPaymentItem(resultBonus, tr, serverPaymentType, order);
+                                session.AddPaymentItem(resultBonus, additionalData, serverPaymentType, order);
 
                                 arg.service.SubmitChanges(PluginContext.Credentials, session);
                             }
                             else
                             {
-                                Serilog.Log.Information("Оплата баллами не была добавлена так как расчет суммы баллов составил: {CurrentSum}", resultBonus);
+                                Log.Information("Оплата баллами не была добавлена так как расчет суммы баллов составил: {CurrentSum}", resultBonus);
                             }
                         }
                         else
