@@ -305,10 +305,10 @@ namespace Plugin.EvbeNor.App.Handlers
                 return;
             }
 
-            IOrder changedDeliveryStatusOrder;
+            IOrder actualOrder;
             try
             {
-                changedDeliveryStatusOrder = order.GetCurrentVersion();
+                actualOrder = order.GetCurrentVersion();
             }
             catch (EntityNotFoundException)
             {
@@ -321,11 +321,11 @@ namespace Plugin.EvbeNor.App.Handlers
 
             try
             {
-                if ((changedDeliveryStatusOrder?.Revision ?? 0) > order.Revision)
+                if ((actualOrder?.Revision ?? 0) > order.Revision)
                 {
                     Log.Information(
                         "Order №{Number} revision {Revision} not actual (actual: {ActualRevision})",
-                        order.Number, order.Revision, changedDeliveryStatusOrder?.Revision);
+                        order.Number, order.Revision, actualOrder?.Revision);
 
                     return;
                 }
