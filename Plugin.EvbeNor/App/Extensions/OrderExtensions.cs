@@ -129,8 +129,7 @@ namespace Plugin.EvbeNor.App.Extensions
         public static T GetExternalData<T>(this IOrder order, string key)
         {
             var json = PluginContext.Operations.TryGetOrderExternalDataByKey(order, key) ?? "{}";
-            var data = json.FromJson<OrderExternalData<T>>().Data;
-            return data;
+            return json.FromJson<OrderExternalData<T>>().Data;
         }
 
         /// <summary>
@@ -337,8 +336,7 @@ namespace Plugin.EvbeNor.App.Extensions
                     // запрашиваем баллы клиента
                     if (!string.IsNullOrWhiteSpace(phone))
                     {
-                        var guestClient = PluginContext.GuestClient;
-                        var walletResponse = guestClient.GetWallets(phone, SearchScopeMode.Local);
+                        var walletResponse = PluginContext.GuestClient.GetWallets(phone, SearchScopeMode.Local);
                         var balance = walletResponse.Data.Wallets?.FirstOrDefault(item => item.Name.Equals(programName, StringComparison.OrdinalIgnoreCase))?.Balance ?? 0.0M;
                         order.TrySetExternalData(ClientBalanceKey, balance, operationService);
                     }
@@ -596,7 +594,7 @@ namespace Plugin.EvbeNor.App.Extensions
             };
             try
             {
-                if ((order is IDeliveryOrder) is false && client is not null)
+                if (order is not IDeliveryOrder && client is not null)
                 {
                     bitOrder.Client = client;
                     bitOrder.Phone = client.Phones?.FirstOrDefault()?.Value ?? string.Empty;
