@@ -188,11 +188,11 @@ namespace Plugin.EvbeNor.App.Workers
         {
         }
 
-        private void SentOrder(Resto.Front.Api.Data.Orders.IOrder order)
+        private void SendOrder(Resto.Front.Api.Data.Orders.IOrder order)
         {
             if (order is Resto.Front.Api.Data.Orders.IDeliveryOrder deliveryOrder)
             {
-                SentOrder(deliveryOrder.Id.ToString(), deliveryOrder.ToJson(deliveryOrder.Client), deliveryOrder.Revision, deliveryOrder.Phone);
+                SendOrder(deliveryOrder.Id.ToString(), deliveryOrder.ToJson(deliveryOrder.Client), deliveryOrder.Revision, deliveryOrder.Phone);
                 return;
             }
 
@@ -200,7 +200,7 @@ namespace Plugin.EvbeNor.App.Workers
             var client = PluginContext.Operations.TryGetClientById(clientId);
             var phone = client?.Phones?.FirstOrDefault(item => item.IsMain)?.Value ?? string.Empty;
 
-            SentOrder(order.Id.ToString(), order.ToJson(client), order.Revision, phone);
+            SendOrder(order.Id.ToString(), order.ToJson(client), order.Revision, phone);
         }
 
         private void SuccessSentOrderAction(Guid orderId, int revision, string phone)
@@ -259,7 +259,7 @@ namespace Plugin.EvbeNor.App.Workers
             }
         }
 
-        private void SentOrder(string orderIdString, string orderJson, int revision, string phone)
+        private void SendOrder(string orderIdString, string orderJson, int revision, string phone)
         {
             var orderId = Guid.Parse(orderIdString);
             var res = PluginContext.OrdersClient.SetOrder(orderJson);
@@ -318,7 +318,7 @@ namespace Plugin.EvbeNor.App.Workers
                                 return;
                             }
 
-                            SentOrder(item.Key, item.Value.OrderJsonData, item.Value.Revision, item.Value.GuestPhone);
+                            SendOrder(item.Key, item.Value.OrderJsonData, item.Value.Revision, item.Value.GuestPhone);
                             _sendedRevisions?.Add(item.Value.Revision);
                         }
                         catch (Exception e)
@@ -361,7 +361,7 @@ namespace Plugin.EvbeNor.App.Workers
                 {
                     try
                     {
-                        SentOrder(order);
+                        SendOrder(order);
                         _sendedRevisions.Add(order.Revision);
                     }
                     catch (Exception e1)
