@@ -67,7 +67,7 @@ namespace Plugin.EvbeNor.App.Handlers
 
                         var additionalData = new Resto.Front.Api.Data.Payments.IikoCard51PaymentItemAdditionalData
                         {
-                            Credential = arg.order.GetCustomer().Phones.FirstOrDefault(item => item.IsMain).Value,
+                            Credential = arg.order.GetCustomer().Phones.FirstOrDefault(item => item.IsMain)?.Value,
                             SearchScope = Resto.Front.Api.Data.Payments.IikoCard51SearchScope.Guests
                         };
 
