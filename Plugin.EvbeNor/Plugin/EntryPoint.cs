@@ -110,6 +110,7 @@ namespace Plugin
                 }
             }
 
+            Log.CloseAndFlush();
             PluginContext.Log.Info("Plugin stopped.");
         }
     }
