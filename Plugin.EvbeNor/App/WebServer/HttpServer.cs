@@ -87,6 +87,7 @@ namespace Plugin.EvbeNor.App.WebServer
             catch (Exception e)
             {
                 Error?.Invoke(this, new ErrorEventArgs { Exception = e, Message = e.Message });
+                context.Response.Abort();
             }
         }
     }
